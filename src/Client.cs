@@ -179,7 +179,7 @@ namespace Sellerix.Bundles.AWS.S3
                     BucketName = BucketName,
                     Key = prefix
                 };
-                var result = client.GetObjectAsync(request).Result;
+                using (var result = client.GetObjectAsync(request).Result)
                 using (var ms = new MemoryStream())
                 {
                     result.ResponseStream.CopyTo(ms);
@@ -198,7 +198,7 @@ namespace Sellerix.Bundles.AWS.S3
                     Key = prefix
                 };
                 // Here await rethrows the original SDK exception instead of an AggregateException.
-                var result = await client.GetObjectAsync(request);
+                using (var result = await client.GetObjectAsync(request))
                 using (var ms = new MemoryStream())
                 {
                     result.ResponseStream.CopyTo(ms);
