@@ -33,8 +33,7 @@ namespace Sellerix.Bundles.AWS.S3
         /// </summary>
         private static AmazonS3Client Init()
         {
-            var s3Client = new AmazonS3Client();
-            return s3Client;
+            return new AmazonS3Client();
         }
 
         /// <summary>
